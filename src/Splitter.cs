@@ -514,10 +514,10 @@ namespace split
 
         private bool ProcessFile(FileInfo fileInfo, int currentSplit, bool toSplit)
         {
-            // Rebuilds the source path under the group folder without its drive. For example, with
-            // group 3, C:\data\a.txt becomes <split>\Split3\data\a.txt. The full path must contain
-            // a colon, and this line sits outside the try block.
-            String toPath = Path.Combine(SplitDirectory.FullName, SPLIT_BASE_NAME + currentSplit, fileInfo.FullName.Split(':')[1].Substring(1));
+            // Rebuilds the source path under the group folder without its root. For example, with
+            // group 3, C:\data\a.txt becomes <split>\Split3\data\a.txt, and /data/a.txt becomes
+            // <split>/Split3/data/a.txt. This line sits outside the try block.
+            String toPath = Path.Combine(SplitDirectory.FullName, SPLIT_BASE_NAME + currentSplit, fileInfo.FullName.Substring(Path.GetPathRoot(fileInfo.FullName).Length));
 
             String sourcePath = (toSplit ? fileInfo.FullName : toPath);
             String destPath = (toSplit ? toPath : fileInfo.FullName);
