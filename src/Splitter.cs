@@ -153,6 +153,7 @@ namespace split
             this.SplitFolder = splitFolder;
             this.UnsplitFolder = unsplitFolder;
             this.SplitSizeBytes = splitSizeB;
+            this.ShouldCopy = copy;
 
             OnStartSplit();
 
@@ -201,11 +202,12 @@ namespace split
                         openNewSplitNode = false;
                     }
 
-                    // A failed file is recorded and the loop continues. Its size is still
-                    // subtracted from the group's space.
+                    // A failed file is recorded. Its size is still subtracted from the group's
+                    // space, and the loop continues unless haltOnError is set.
                     success &= ProcessFile(f, currentSplit, true);
                     
                     remaining -= f.Length;  
+                    if (!success && haltOnError) break;
                 }
                 EndSplitNode();
             }
@@ -248,6 +250,7 @@ namespace split
 
             this.SplitFolder = splitFolder;
             this.UnsplitFolder = unsplitFolder;
+            this.ShouldCopy = copy;
 
             OnStartUnsSplit();
 
@@ -259,7 +262,7 @@ namespace split
             reader.MoveToContent();
 
             bool success = true;
-            while (reader.Read())
+            while ((success || !haltOnError) && reader.Read())
             {
                 String sourcePath = "";
                 String destPath = "";

@@ -137,6 +137,45 @@ namespace split.Tests
             Assert.Equal(new[] { b, c }, files.Skip(1).OrderBy(f => f));
         }
 
+        [Fact]
+        public void CopyLeavesTheOriginalsInPlace()
+        {
+            Splitter splitter = new Splitter();
+            List<SplitterEventArgs> events = Record(splitter);
+
+            Assert.True(splitter.Split(unsplit, split, true, GROUP_SIZE, true));
+
+            Assert.True(File.Exists(a) && File.Exists(InGroup(1, a)));
+            Assert.True(File.Exists(c) && File.Exists(InGroup(2, c)));
+            Assert.Equal(3, events.Count(e => e.EventType == SplitterEventType.OnFileSuccessfullyCopied));
+        }
+
+        /// <summary>
+        /// Copying onto targets that already exist fails for every file, both ways.
+        /// </summary>
+        [Theory]
+        [InlineData(false, 3)]
+        [InlineData(true, 1)]
+        public void FailedFilesAreRecordedAndHaltOnErrorStopsAtTheFirst(bool haltOnError, int failures)
+        {
+            Splitter splitter = new Splitter();
+            splitter.Split(unsplit, split, true, GROUP_SIZE, true);
+            List<SplitterEventArgs> events = Record(splitter);
+
+            Assert.False(splitter.UnSplit(unsplit, split, true, haltOnError));
+            Assert.Equal(failures, events.Count(e => e.EventType == SplitterEventType.OnFileUnsuccessfullyCopied));
+
+            events.Clear();
+            Assert.False(splitter.Split(unsplit, split, true, GROUP_SIZE, haltOnError));
+            Assert.Equal(failures, events.Count(e => e.EventType == SplitterEventType.OnFileUnsuccessfullyCopied));
+            Assert.Equal(SplitterEventType.OnJobCompleted, events.Last().EventType);
+
+            XmlNodeList recorded = LoadPlan().SelectNodes("//File");
+            Assert.Equal(failures, recorded.Count);
+            Assert.All(recorded.Cast<XmlElement>(), f => Assert.Equal("False", f.GetAttribute("success")));
+            Assert.All(recorded.Cast<XmlElement>(), f => Assert.NotEmpty(f.GetAttribute("cause")));
+        }
+
         [Theory]
         [InlineData(null, "split")]
         [InlineData("unsplit", null)]
