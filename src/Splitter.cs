@@ -209,7 +209,8 @@ namespace split
                     remaining -= f.Length;  
                     if (!success && haltOnError) break;
                 }
-                EndSplitNode();
+                // No group was opened when the folder holds no file.
+                if (!openNewSplitNode) EndSplitNode();
             }
             finally
             {

@@ -190,6 +190,17 @@ namespace split.Tests
         }
 
         [Fact]
+        public void AnEmptyFolderSplitsIntoAnEmptyPlan()
+        {
+            Directory.Delete(unsplit, true);
+            Directory.CreateDirectory(unsplit);
+
+            Assert.True(new Splitter().Split(unsplit, split, false, GROUP_SIZE, true));
+
+            Assert.False(LoadPlan().DocumentElement.HasChildNodes);
+        }
+
+        [Fact]
         public void AFileLargerThanAGroupStopsSplitAndThePlanStaysWellFormed()
         {
             WriteFile(Path.Combine(unsplit, "sub", "big.bin"), 1001, 4);
