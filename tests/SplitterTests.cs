@@ -148,6 +148,10 @@ namespace split.Tests
             Assert.True(File.Exists(a) && File.Exists(InGroup(1, a)));
             Assert.True(File.Exists(c) && File.Exists(InGroup(2, c)));
             Assert.Equal(3, events.Count(e => e.EventType == SplitterEventType.OnFileSuccessfullyCopied));
+
+            foreach (String f in new[] { a, b, c }) File.Delete(f);
+            Assert.True(new Splitter().UnSplit(unsplit, split, true, true));
+            Assert.True(File.Exists(a) && File.Exists(InGroup(1, a)));
         }
 
         /// <summary>
