@@ -259,7 +259,7 @@ namespace split
             String splitPlanPath = Path.Combine(SplitFolder, SPLITPLAN_FILE_NAME);
             // The plan is always read from the split folder passed here, not from the folder
             // attributes stored in the plan root.
-            XmlReader reader = XmlReader.Create(splitPlanPath, xmlReaderSettings);
+            using XmlReader reader = XmlReader.Create(splitPlanPath, xmlReaderSettings);
             reader.MoveToContent();
 
             bool success = true;
