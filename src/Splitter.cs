@@ -162,9 +162,9 @@ namespace split
             SetupXmlStream();
             int currentSplit = 1;
             bool first = true;
-            // buffer is the group capacity. remaining is the space left in the current group.
-            long buffer = SplitSizeBytes;
-            long remaining = buffer;
+            // remaining is the space left in the current group.
+            long groupCapacity = SplitSizeBytes;
+            long remaining = groupCapacity;
             bool openNewSplitNode = true;
             bool closeNewSplitNode = false;
 
@@ -175,7 +175,7 @@ namespace split
                     // A file bigger than one whole group can never be placed, so the job stops.
                     // The finally block still closes the plan file. A zero-length file always
                     // fits.
-                    if (!(f.Length <= buffer)) throw new ApplicationException("file found that is larger than the split size");
+                    if (!(f.Length <= groupCapacity)) throw new ApplicationException("file found that is larger than the split size");
 
                     // If the file does not fit, a new group starts. For example, with a capacity
                     // of 100 and files of 60 then 50, the 50-byte file goes to Split2, leaving 50
@@ -186,7 +186,7 @@ namespace split
                         ++currentSplit;
                         closeNewSplitNode = true;
                         openNewSplitNode = true;
-                        remaining = buffer;
+                        remaining = groupCapacity;
                     }
 
                     // The previous group element must be closed before the next one is opened, so
@@ -253,7 +253,7 @@ namespace split
             this.UnsplitFolder = unsplitFolder;
             this.ShouldCopy = copy;
 
-            OnStartUnsSplit();
+            OnStartUnSplit();
 
             XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
             String splitPlanPath = Path.Combine(SplitFolder, SPLITPLAN_FILE_NAME);
@@ -265,8 +265,8 @@ namespace split
             bool success = true;
             while ((success || !haltOnError) && reader.Read())
             {
-                String sourcePath = "";
-                String destPath = "";
+                String unsplitPath = "";
+                String splitPath = "";
 
                 switch (reader.NodeType)
                 {
@@ -274,25 +274,25 @@ namespace split
                     case XmlNodeType.Element:
                         if(reader.Name == FILE_ELEMENT_NAME)
                         {
-                            if (reader.MoveToAttribute(UNSPLIT_PATH_ATTRIBUTE_NAME)) sourcePath = reader.Value;
-                            if (reader.MoveToAttribute(SPLIT_PATH_ATTRIBUTE_NAME)) destPath = reader.Value;
+                            if (reader.MoveToAttribute(UNSPLIT_PATH_ATTRIBUTE_NAME)) unsplitPath = reader.Value;
+                            if (reader.MoveToAttribute(SPLIT_PATH_ATTRIBUTE_NAME)) splitPath = reader.Value;
 
                             // Only entries recorded as successful are reversed, because failed
                             // ones never reached the split folder. "True" matches bool.ToString
                             // output.
-                            if (reader.MoveToAttribute(FILE_OPERATION_STATUS_ATTRIBUTE_NAME) && reader.Value == "True" && sourcePath != "" && destPath != null)
+                            if (reader.MoveToAttribute(FILE_OPERATION_STATUS_ATTRIBUTE_NAME) && reader.Value == "True" && unsplitPath != "" && splitPath != null)
                             {
                                 try
                                 {
                                     // The arguments are reversed on purpose: the file goes from
                                     // the split location back to its original path.
-                                    CopyOrMove(destPath, sourcePath);
-                                    OnNewFile(sourcePath, destPath, true, "");
+                                    CopyOrMove(splitPath, unsplitPath);
+                                    OnNewFile(unsplitPath, splitPath, true, "");
                                 }
                                 catch (Exception e)
                                 {
                                     success = false;
-                                    OnNewFile(sourcePath, destPath, false, e.Message);
+                                    OnNewFile(unsplitPath, splitPath, false, e.Message);
                                 }
                             }
                         }
@@ -311,7 +311,7 @@ namespace split
             NotifyProgressChannels(args);
         }
 
-        private void OnStartUnsSplit()
+        private void OnStartUnSplit()
         {
             SplitterEventArgs args = PrepareEventArgs(SplitterEventType.OnUnsplit);
             NotifyProgressChannels(args);
@@ -327,13 +327,13 @@ namespace split
         /// Both channels get the same args. The progress percentage is always 0, and the
         /// SplitterEventArgs travels as the UserState.
         /// </summary>
-        private void NotifyProgressChannels(SplitterEventArgs e1)
+        private void NotifyProgressChannels(SplitterEventArgs args)
         {
             if (OnSplitterEventInstance != null)
-                OnSplitterEventInstance(this, e1);
+                OnSplitterEventInstance(this, args);
 
             if (OnProgressChangedInstance != null)
-                OnProgressChangedInstance(this, new ProgressChangedEventArgs(0, e1));
+                OnProgressChangedInstance(this, new ProgressChangedEventArgs(0, args));
         }
 
         /// <summary>
