@@ -161,7 +161,6 @@ namespace split
 
             SetupXmlStream();
             int currentSplit = 1;
-            bool first = true;
             // remaining is the space left in the current group.
             long groupCapacity = SplitSizeBytes;
             long remaining = groupCapacity;
@@ -175,7 +174,7 @@ namespace split
                     // A file bigger than one whole group can never be placed, so the job stops.
                     // The finally block still closes the plan file. A zero-length file always
                     // fits.
-                    if (!(f.Length <= groupCapacity)) throw new ApplicationException("file found that is larger than the split size");
+                    if (f.Length > groupCapacity) throw new ApplicationException("file found that is larger than the split size");
 
                     // If the file does not fit, a new group starts. For example, with a capacity
                     // of 100 and files of 60 then 50, the 50-byte file goes to Split2, leaving 50
@@ -411,7 +410,7 @@ namespace split
             outputXmlStream.WriteAttributeString(UNSPLIT_PATH_ATTRIBUTE_NAME, from);
             outputXmlStream.WriteAttributeString(SPLIT_PATH_ATTRIBUTE_NAME, to);
             outputXmlStream.WriteAttributeString(FILE_OPERATION_STATUS_ATTRIBUTE_NAME, success.ToString());
-            if(!success) outputXmlStream.WriteAttributeString(FILE_OPERATION_FAILURE_MESSAGE_ATTRIBUTE_NAME, msg.ToString());
+            if(!success) outputXmlStream.WriteAttributeString(FILE_OPERATION_FAILURE_MESSAGE_ATTRIBUTE_NAME, msg);
             outputXmlStream.WriteEndElement();
             // Flushing after every entry keeps the plan on disk up to date with the files already
             // handled, even if the run stops partway.
@@ -474,8 +473,7 @@ namespace split
             {
                 foreach (DirectoryInfo di in SubDirectories(UnsplitDirectory))
                 {
-                    FileInfo[] fis = di.GetFiles();
-                    foreach (FileInfo fi in fis)
+                    foreach (FileInfo fi in di.GetFiles())
                     {
                         yield return fi;
                     }
