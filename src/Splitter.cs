@@ -384,9 +384,8 @@ namespace split
 
             String splitPlanPath = Path.Combine(SplitFolder, SPLITPLAN_FILE_NAME);
 
-            DirectoryInfo splitDirInfo = new DirectoryInfo(SplitFolder);
             // The split folder must exist before XmlWriter can create plan.xml inside it.
-            Directory.CreateDirectory(splitDirInfo.FullName);
+            Directory.CreateDirectory(SplitDirectory.FullName);
 
             outputXmlStream = XmlWriter.Create(splitPlanPath, writerSettings);
             // The declaration is still omitted, because OmitXmlDeclaration is set.
